@@ -998,7 +998,7 @@ namespace FreddyEnemy.AI
         [PunRPC]
         private void HallucinationRPC(bool stare)
         {
-            if (_target.isLocal)
+            if (_target.isLocal && FreddyEnemy.useFlashingScreen.Value)
             {
                 hallucinationCanvas.worldCamera = SemiFunc.MainCamera();
 
