@@ -13,6 +13,8 @@ namespace Example
     public static class FreddyHost
     {
         public const float FrameTime = 1f / 60f;
+        public static readonly Color StareColor = new Color(4f, 0f, 0f);
+        public static readonly Color LookAwayColor = new Color(0f, 0f, 4f);
         public static float Now { get; private set; }
 
         public static FreddyEnemy.FreddyEnemy LoadPlugin() => Chainloader.LoadPlugin<FreddyEnemy.FreddyEnemy>();
@@ -121,8 +123,8 @@ namespace Example
             // The private serialized fields, as Unity's deserializer sets them.
             Serialize(freddy, "_cloakTest", cloak);
             Serialize(freddy, "_eyeMesh", eyes.transform);
-            Serialize(freddy, "stareColor", new Color(4f, 0f, 0f));
-            Serialize(freddy, "lookAwayColor", new Color(0f, 0f, 4f));
+            Serialize(freddy, "stareColor", StareColor);
+            Serialize(freddy, "lookAwayColor", LookAwayColor);
             Serialize(freddy, "mouthLight", mouthLight);
 
             go.SetActive(true);

@@ -223,7 +223,7 @@ namespace UnityEngine
         {
             get
             {
-                if (_instance == null || _instance != sharedMaterial)
+                if (_instance != sharedMaterial)
                 {
                     sharedMaterial = _instance = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
                 }

@@ -17,9 +17,6 @@ namespace Tests
     // A fresh scene for each test: the plugin loaded, the example's level, player and Freddy.
     public abstract class FreddyScene
     {
-        protected static readonly Color StareColor = new Color(4f, 0f, 0f);
-        protected static readonly Color LookAwayColor = new Color(0f, 0f, 4f);
-
         protected readonly FreddyEnemy.FreddyEnemy Plugin;
         protected readonly PlayerAvatar Player;
         protected readonly EnemyFreddy Freddy;

@@ -152,8 +152,8 @@ namespace Tests
             Assert.True(Freddy.playerCollider.enabled);
             Assert.True((bool)Anim["Haywire"]);
             Assert.Equal(Color.black, EyeMaterial.GetColor("_AlbedoColor"));
-            bool stare = EyeMaterial.GetColor("_EmissionColor") == StareColor;
-            Assert.Equal(stare ? StareColor : LookAwayColor, EyeMaterial.GetColor("_EmissionColor"));
+            bool stare = EyeMaterial.GetColor("_EmissionColor") == FreddyHost.StareColor;
+            Assert.Equal(stare ? FreddyHost.StareColor : FreddyHost.LookAwayColor, EyeMaterial.GetColor("_EmissionColor"));
             Assert.Equal(!stare, EffectLog.Last.ContainsKey("SemiFunc.DoNotLookEffect"));
             Assert.Contains("CameraAim.AimTargetSet", EffectLog.Last.Keys);
             Assert.Contains("SemiFunc.CameraShake", EffectLog.Last.Keys);
@@ -186,7 +186,7 @@ namespace Tests
                     if (Freddy.CurrentState != State.Haywire) return;
                     Vector3 toFreddy = Freddy.transform.position - Player.transform.position;
                     Player.transform.rotation = Quaternion.LookRotation(onScreen ? toFreddy : -toFreddy);
-                    stare = EyeMaterial.GetColor("_EmissionColor") == StareColor;
+                    stare = EyeMaterial.GetColor("_EmissionColor") == FreddyHost.StareColor;
                 });
                 State next = Freddy.CurrentState;
                 if (stare != onScreen) Assert.Equal(State.Attack, next);
