@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using FreddyEnemy.AI;
@@ -20,11 +19,11 @@ namespace Example
         public static FreddyEnemy.FreddyEnemy LoadPlugin() => Chainloader.LoadPlugin<FreddyEnemy.FreddyEnemy>();
 
         // A floor whose top is at height 0, and the level points.
-        public static LevelGenerator BuildLevel(params Vector3[] points)
+        public static LevelGenerator BuildLevel()
         {
             var level = new GameObject("Level").AddComponent<LevelGenerator>();
             Child(level.transform, "Floor", new Vector3(0f, -0.5f, 0f)).AddComponent<Collider>().size = new Vector3(200f, 1f, 200f);
-            foreach (var p in points.Length > 0 ? points : new[] { new Vector3(0f, 0f, 0f), new Vector3(15f, 0f, 0f), new Vector3(15f, 0f, 15f), new Vector3(-5f, 0f, 18f), new Vector3(-12f, 0f, -8f) })
+            foreach (var p in new[] { new Vector3(0f, 0f, 0f), new Vector3(15f, 0f, 0f), new Vector3(15f, 0f, 15f), new Vector3(-5f, 0f, 18f), new Vector3(-12f, 0f, -8f) })
             {
                 level.LevelPoints.Add(Child(level.transform, "Level Point", p).AddComponent<LevelPoint>());
             }
