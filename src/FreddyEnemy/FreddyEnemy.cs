@@ -46,9 +46,8 @@ namespace FreddyEnemy
         internal void LoadAssets() {
             
             var dllfolder = Path.GetDirectoryName(Info.Location); //This gets the folder containing the mod's dll file.
-            var pluginFolder = Path.Combine(dllfolder);
             
-            string path = Path.Combine(pluginFolder, "freddy.bundle");
+            string path = Path.Combine(dllfolder, "freddy.bundle");
             
             AssetBundle enemies = AssetBundle.LoadFromFile(path);
             

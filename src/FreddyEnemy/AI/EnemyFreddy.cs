@@ -433,7 +433,6 @@ namespace FreddyEnemy.AI
                 _navMeshAgent.ResetPath();
 
                 // Decide behavior
-                float roll = UnityEngine.Random.value;
                 _haywireType = (HaywireType)UnityEngine.Random.Range(0, 3);
                 _haywireStare = _haywireType != HaywireType.LookAway;
 
